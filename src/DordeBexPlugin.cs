@@ -54,6 +54,8 @@ namespace DordeBex
             // Register this plugin's Discord integration with the shared
             // FiresCore.Bridge.DiscordSink.
             FiresCore.Bridge.DiscordSink.Register(new Discord.DiscordSinkAdapter());
+            Discord.DiscordBridgeProvider.Start();
+            ClientLogRelay.ClientLogRelayIntegration.Initialize();
 
             // Pre-warm the bot identity + role cache. Failures are non-fatal.
             try { Discord.DiscordBotIdentity.ResolveUsername(PluginName); }
@@ -108,16 +110,16 @@ namespace DordeBex
             try
             {
                 // Read once; when false, the interval is not shown.
-                bool heartbeat = ClientLogRelay.Interactions.ServerHeartbeat.HeartbeatArmed;
+                bool heartbeat = Discord.DiscordCrashDetector.HeartbeatArmed;
                 var t = FiresCore.Logging.LoadSummary.For(PluginName);
                 t.EmitMiniBox(
                     "📡 DISCORD LINK",
                     new[]
                     {
                         "bot listener: " + (Discord.DiscordBotListener.Running ? "on" : "off"),
-                        "crash detector: " + (ClientLogRelay.Interactions.ServerHeartbeat.CrashNotifierArmed ? "on" : "off"),
+                        "crash detector: " + (Discord.DiscordCrashDetector.CrashNotifierArmed ? "on" : "off"),
                         heartbeat
-                            ? $"heartbeat: {ClientLogRelay.Interactions.ServerHeartbeat.IntervalSeconds:0}s"
+                            ? $"heartbeat: {Discord.DiscordCrashDetector.IntervalSeconds:0}s"
                             : "heartbeat: off",
                         ClientLogRelay.ClientLogRelayIntegration.RelayActive ? "relay initialised" : "relay: off"
                     });

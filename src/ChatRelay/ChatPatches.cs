@@ -154,6 +154,12 @@ namespace DordeBex.ChatRelay
                         {
                             int lastIdx = buffer.Count - 1;
                             var line = buffer[lastIdx];
+                            // The author colour rides in the sender name; the line keeps only the
+                            // "[Discord]" prefix so the speaker after it is found.
+                            string senderName = sender?.Name;
+                            if (senderName != null && senderName.Length > DiscordSenderNamePrefix.Length
+                                && senderName.StartsWith(DiscordSenderNamePrefix, StringComparison.Ordinal))
+                                line = line.Replace(senderName, DiscordSenderNamePrefix);
                             if (hasMedia)
                             {
                                 line = ChatMediaDetector.StripMediaUrls(line);

@@ -192,7 +192,9 @@ namespace DordeBex.Discord
                 // once per message while the listener runs.
                 if (_seededMessageIds.Contains(ctx.MessageId)) continue;
 
-                yield return SeedReaction(token, channelId, ctx.MessageId, emojiEncoded);
+                // A context posted to another channel (e.g. the client-log webhook) carries its own
+                // channel id; the chat channel is only the fallback.
+                yield return SeedReaction(token, string.IsNullOrEmpty(ctx.ChannelId) ? channelId : ctx.ChannelId, ctx.MessageId, emojiEncoded);
                 _seededMessageIds.Add(ctx.MessageId);
             }
 
@@ -203,7 +205,8 @@ namespace DordeBex.Discord
                 var ctx = snapshot[s];
                 if (ctx == null || string.IsNullOrEmpty(ctx.MessageId)) continue;
 
-                string url = DiscordApiBase + "/channels/" + channelId + "/messages/" + ctx.MessageId +
+                string ctxChannelId = string.IsNullOrEmpty(ctx.ChannelId) ? channelId : ctx.ChannelId;
+                string url = DiscordApiBase + "/channels/" + ctxChannelId + "/messages/" + ctx.MessageId +
                              "/reactions/" + emojiEncoded + "?limit=100";
 
                 using var req = UnityWebRequest.Get(url);

@@ -41,6 +41,10 @@ namespace DordeBex.Discord
         /// </summary>
         private static bool                _cleanShutdown = false;
 
+        public static bool  HeartbeatArmed     { get; private set; }
+        public static bool  CrashNotifierArmed { get; private set; }
+        public static float IntervalSeconds    => HeartbeatIntervalSeconds;
+
         // ?? Entry points ??????????????????????????????????????????????????????
 
         public static void OnServerStart()
@@ -49,10 +53,24 @@ namespace DordeBex.Discord
             if (!DiscordIntegrationCore.IsActive())
                 return;
 
+            _serverStartUtc = DateTime.UtcNow;
+            _botToken       = BotTokenFile.Token;
+            _channelId      = DiscordIntegrationConfig.ServerManagerChannelId?.Value;
+            if (string.IsNullOrEmpty(_channelId)) _channelId = DiscordIntegrationConfig.StatusChannelId?.Value;
+            if (string.IsNullOrEmpty(_channelId)) _channelId = DiscordIntegrationConfig.ChatChannelId?.Value;
+
             // Must run before the watcher is spawned, which returns early while the sentinel path
             // is still unset.
             InitSentinel();
             SpawnCrashNotifier();
+
+            // The status message and its heartbeat loop need both the bot token and a channel.
+            if (!string.IsNullOrEmpty(_botToken) && !string.IsNullOrEmpty(_channelId))
+            {
+                EnsureHost();
+                _host.StartCoroutine(PostStatusMessage());
+                HeartbeatArmed = true;
+            }
         }
 
         public static void OnServerStop()
@@ -366,6 +384,7 @@ namespace DordeBex.Discord
                     // Closing stdin ends the script input; PowerShell then runs it and keeps
                     // running after the server exits.
                     proc.StandardInput.Close();
+                    CrashNotifierArmed = true;
                     LogVerbose($"background notifier spawned (watchdog PID {proc.Id}, monitoring server PID {serverPid})");
                 }
             }

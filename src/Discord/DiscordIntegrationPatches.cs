@@ -25,6 +25,7 @@ namespace DordeBex.Discord
                 // its state. If any call throws, the calls after it are skipped for this load.
                 DiscordStatusTracker.Initialize();
                 DiscordIntegrationCore.OnServerStart();
+                DiscordCrashDetector.OnServerStart();
                 DiscordBotListener.Start();
             }
             catch (Exception ex)
@@ -59,10 +60,11 @@ namespace DordeBex.Discord
                 // The heartbeat and listener are stopped before the stop webhook is sent, and the
                 // tracker is shut down last, so the status is still available while OnServerStop
                 // runs. An exception in an early call skips every call after it.
-                ServerHeartbeat.OnServerStop();
+                DiscordCrashDetector.OnServerStop();
                 DiscordBotListener.Stop();
                 DiscordIntegrationCore.OnServerStop();
                 DiscordStatusTracker.Shutdown();
+                DordeBex.ClientLogRelay.ClientLogRelayWorker.Drain();
             }
             catch (Exception ex)
             {
@@ -310,8 +312,16 @@ namespace DordeBex.Discord
 
         // ---- World events (server-side) ----
         [HarmonyPatch(typeof(RandEventSystem), "SetActiveEvent")]
+        [HarmonyPrefix]
+        public static void RandEventSystem_SetActiveEvent_Prefix(RandomEvent ___m_activeEvent, out RandomEvent __state)
+        {
+            // The event active before the call, so the postfix can tell a start from an end.
+            __state = ___m_activeEvent;
+        }
+
+        [HarmonyPatch(typeof(RandEventSystem), "SetActiveEvent")]
         [HarmonyPostfix]
-        public static void RandEventSystem_SetActiveEvent_Postfix(RandomEvent ___m_activeEvent)
+        public static void RandEventSystem_SetActiveEvent_Postfix(RandomEvent ___m_activeEvent, RandomEvent __state)
         {
             try
             {
@@ -319,9 +329,15 @@ namespace DordeBex.Discord
 
                 // SetActiveEvent also runs when an event is cleared. A null active event is not
                 // counted as a start.
-                if (___m_activeEvent != null)
+                if (___m_activeEvent != null && ___m_activeEvent != __state)
                 {
                     DiscordStatusTracker.RecordEventStarted();
+                    DiscordIntegrationCore.OnRandomEventStart(___m_activeEvent.m_name, ___m_activeEvent.m_startMessage, ___m_activeEvent.m_pos);
+                }
+                // The previous event ended when it is no longer the active one.
+                if (__state != null && ___m_activeEvent != __state)
+                {
+                    DiscordIntegrationCore.OnRandomEventStop(__state.m_name, __state.m_endMessage);
                 }
             }
             catch

@@ -149,6 +149,14 @@ namespace DordeBex.Discord
                 _lastReportTimeUtc = DateTime.UtcNow;
             }
 
+            // Status heartbeat
+            if (DiscordIntegrationConfig.EnableStatusHeartbeat?.Value == true &&
+                (DateTime.UtcNow - _lastHeartbeatTimeUtc).TotalMinutes >= DiscordIntegrationConfig.StatusHeartbeatIntervalMinutes.Value)
+            {
+                SendStatusHeartbeat();
+                _lastHeartbeatTimeUtc = DateTime.UtcNow;
+            }
+
             // Daily summary - fires once per EST calendar day, on the first tick in the midnight hour.
             DateTime estNow = GetEstNow();
             // Only the first tick in EST hour 0 of a new day fires. If no tick lands in that hour,
