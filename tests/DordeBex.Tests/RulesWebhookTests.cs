@@ -1,0 +1,91 @@
+using System;
+using System.Collections.Generic;
+using DordeBex.Discord;
+using Newtonsoft.Json;
+using UnityEngine;
+using Xunit;
+
+namespace DordeBex.Tests
+{
+    [Collection("Rules")] // global state (config, Paths, HostMap, statics): one at a time
+    public class RulesWebhookTests
+    {
+        [Theory]
+        [InlineData("https://discord.com/api/webhooks/1/abc", true)]
+        [InlineData("https://discordapp.com/api/webhooks/1/abc", true)]
+        [InlineData("http://discord.com/api/webhooks/1/abc", false)]
+        [InlineData("https://discord.com/api/v10/channels/1/messages", false)]
+        [InlineData("discord.com/api/webhooks/1/abc", false)]
+        [InlineData("", false)]
+        [InlineData(null, false)]
+        public void WebhookUrl_MustBeHttpsDiscordWebhook(string url, bool valid)
+        {
+            Assert.Equal(valid, DiscordWebhookService.IsValidWebhookUrl(url));
+        }
+
+        // Expected chunks separated by '|'.
+        [Theory]
+        [InlineData("short", 10, "short")]
+        [InlineData("aaaa\nbb cc dddd", 10, "aaaa\n|bb cc dddd")]                // newline preferred over a later space
+        [InlineData("aaaa bbbbbbbbb", 10, "aaaa |bbbbbbbbb")]                  // space when the window has no newline
+        [InlineData("abcdefghijklmnopqrstuvwxy", 10, "abcdefghij|klmnopqrst|uvwxy")] // hard split
+        [InlineData("\nabcdefghijklm", 10, "\nabcdefghi|jklm")]                // newline at the chunk start never gives an empty chunk
+        public void SplitMessage_NewlineThenSpaceThenHard_JoinsBack(string content, int max, string expected)
+        {
+            var chunks = (List<string>)Rules.Call(typeof(DiscordWebhookService), "SplitMessage", content, max);
+            Assert.Equal(expected.Split('|'), chunks);
+            Assert.All(chunks, c => Assert.InRange(c.Length, 1, max));
+            Assert.Equal(content, string.Concat(chunks));
+        }
+
+        [Theory]
+        [InlineData(null, "{\"parse\":[\"roles\",\"users\"]}")]
+        [InlineData("", "{\"parse\":[\"roles\",\"users\"]}")]
+        [InlineData("11,22", "{\"roles\":[\"11\",\"22\"],\"parse\":[\"users\"]}")]
+        public void AllowedMentions_ForcedRolesElseDefaultParse(string roleIds, string expectedJson)
+        {
+            IReadOnlyList<string> ids = roleIds == null ? null : roleIds.Split(',', StringSplitOptions.RemoveEmptyEntries);
+            object block = Rules.Call(typeof(DiscordWebhookService), "BuildAllowedMentions", ids);
+            Assert.Equal(expectedJson, JsonConvert.SerializeObject(block));
+        }
+
+        // A 429 sets the shared deadline to now + retry_after + 0.5 s (5 s without a usable
+        // retry_after), and the next send waits for it.
+        [Theory]
+        [InlineData("{\"retry_after\": 0.3}", 0.8)]
+        [InlineData("{\"message\": \"slow down\"}", 5.0)]
+        [InlineData("not json", 5.0)]
+        public void RateLimit_429SetsDeadlineAndNextSendWaits(string body429, double expectedWait)
+        {
+            var svc = typeof(DiscordWebhookService);
+            object savedUntil = Rules.Get(svc, "_rateLimitUntil");
+            using var discord = new LoopbackDiscord { Respond = i => i == 0 ? (429, body429) : (204, "") };
+            try
+            {
+                Rules.Set(svc, "_rateLimitUntil", 0f);
+                const string url = "https://discord.com/api/webhooks/42/rules-token";
+
+                bool done = false;
+                float before = Time.unscaledTime;
+                DiscordWebhookService.SendEmbed(url, new DiscordEmbed().SetTitle("first"), null, null, () => done = true);
+                LoopbackDiscord.Pump(() => done);
+                float after = Time.unscaledTime;
+                float until = (float)Rules.Get(svc, "_rateLimitUntil");
+                Assert.InRange(until, before + expectedWait - 0.01, after + expectedWait + 0.01);
+
+                if (expectedWait < 1)
+                {
+                    done = false;
+                    DiscordWebhookService.SendEmbed(url, new DiscordEmbed().SetTitle("second"), null, null, () => done = true);
+                    LoopbackDiscord.Pump(() => done);
+                    Assert.Equal(2, discord.Count);
+                    Assert.True(discord.Requests[1].Time >= until - 0.05f, $"second post at {discord.Requests[1].Time} before deadline {until}");
+                }
+            }
+            finally
+            {
+                Rules.Set(svc, "_rateLimitUntil", savedUntil);
+            }
+        }
+    }
+}
