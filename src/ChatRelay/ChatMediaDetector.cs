@@ -63,17 +63,26 @@ namespace DordeBex.ChatRelay
             return line.Trim();
         }
 
-        private static MediaType? Classify(string url)
+        // The type of a direct link to an image or GIF file (query ignored); null for any other link.
+        internal static MediaType? DirectMediaType(Uri uri)
         {
-            if (!Uri.TryCreate(url, UriKind.Absolute, out Uri uri)) return null;
-
             string path = uri.AbsolutePath.ToLowerInvariant();
             if (path.EndsWith(".gif")) return MediaType.AnimatedGif;
             foreach (string ext in StaticExtensions)
             {
                 if (path.EndsWith(ext)) return MediaType.StaticImage;
             }
+            return null;
+        }
 
+        private static MediaType? Classify(string url)
+        {
+            if (!Uri.TryCreate(url, UriKind.Absolute, out Uri uri)) return null;
+
+            MediaType? direct = DirectMediaType(uri);
+            if (direct != null) return direct;
+
+            string path = uri.AbsolutePath.ToLowerInvariant();
             string host = uri.Host.ToLowerInvariant();
             if (host.StartsWith("www.")) host = host.Substring(4);
             foreach (string[] page in SharePages)

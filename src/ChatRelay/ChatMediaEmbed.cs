@@ -167,9 +167,7 @@ namespace DordeBex.ChatRelay
         private static bool HasMediaExtension(string url)
         {
             if (!Uri.TryCreate(url, UriKind.Absolute, out Uri uri)) return true;
-            string path = uri.AbsolutePath.ToLowerInvariant();
-            return path.EndsWith(".gif") || path.EndsWith(".png") || path.EndsWith(".jpg")
-                || path.EndsWith(".jpeg") || path.EndsWith(".webp");
+            return ChatMediaDetector.DirectMediaType(uri) != null;
         }
 
         private static bool IsGif(byte[] data) =>

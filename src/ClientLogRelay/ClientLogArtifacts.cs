@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Text;
 
 namespace DordeBex.ClientLogRelay
@@ -31,6 +32,14 @@ namespace DordeBex.ClientLogRelay
             ModList = modList ?? new Dictionary<string, string>();
             ErrorLines = errorLines ?? LinesContaining(fullLog, "[Error");
             WarningLines = warningLines ?? LinesContaining(fullLog, "[Warning");
+        }
+
+        /// <summary>The mod list as "GUID=Version" lines, sorted by GUID.</summary>
+        public string ModListText()
+        {
+            return string.Join("\n", ModList
+                .OrderBy(kv => kv.Key, StringComparer.OrdinalIgnoreCase)
+                .Select(kv => kv.Key + "=" + kv.Value));
         }
 
         private static List<string> LinesContaining(byte[] log, string marker)

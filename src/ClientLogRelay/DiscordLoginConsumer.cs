@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using System.Text;
 using DordeBex.ClientLogRelay.Interactions;
 using DordeBex.ClientLogRelay.Webhook;
@@ -39,10 +38,7 @@ namespace DordeBex.ClientLogRelay
             var files = new List<MinimalWebhookPoster.Attachment>();
             if (DiscordIntegrationConfig.AttachModListOnLogin?.Value == true && artifacts.ModList.Count > 0)
             {
-                string modList = string.Join("\n", artifacts.ModList
-                    .OrderBy(kv => kv.Key, StringComparer.OrdinalIgnoreCase)
-                    .Select(kv => kv.Key + "=" + kv.Value));
-                files.Add(new MinimalWebhookPoster.Attachment("modlist_" + safeId + ".txt", Encoding.UTF8.GetBytes(modList), "text/plain"));
+                files.Add(new MinimalWebhookPoster.Attachment("modlist_" + safeId + ".txt", Encoding.UTF8.GetBytes(artifacts.ModListText()), "text/plain"));
             }
             if (DiscordIntegrationConfig.AttachErrorsWarningsOnLogin?.Value == true && errors + warnings > 0)
             {

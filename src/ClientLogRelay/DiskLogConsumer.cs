@@ -18,9 +18,7 @@ namespace DordeBex.ClientLogRelay
         {
             string dir = ClientDir(artifacts.PlatformId);
             byte[] log = artifacts.FullLog;
-            string modList = string.Join("\n", artifacts.ModList
-                .OrderBy(kv => kv.Key, System.StringComparer.OrdinalIgnoreCase)
-                .Select(kv => kv.Key + "=" + kv.Value));
+            string modList = artifacts.ModListText();
 
             ClientLogRelayWorker.Enqueue(delegate
             {

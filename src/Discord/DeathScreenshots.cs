@@ -140,7 +140,6 @@ namespace DordeBex.Discord
                 catch (Exception ex)
                 {
                     Debug.LogWarning($"[Discord] Death screenshot capture failed: {ex.Message}");
-                    jpg = Array.Empty<byte>();
                 }
                 finally
                 {

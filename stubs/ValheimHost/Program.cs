@@ -69,7 +69,7 @@ namespace ValheimHost
                     sync.CurrentVersion = version;
                 }
             }
-            CreateGameObjects();
+            CreateGameObjects(s_server);
 
             var reader = new Thread(ReadStdin) { IsBackground = true, Name = "stdin" };
             reader.Start();
@@ -97,7 +97,8 @@ namespace ValheimHost
 
         // The game's scene: ZNet first (it lives from the main menu on), then the world objects,
         // then the client's HUD with the chat under it (the server gets a chat of its own).
-        private static void CreateGameObjects()
+        // Public so the tests build the same scene.
+        public static void CreateGameObjects(bool server)
         {
             new GameObject("_ZNet").AddComponent<ZNet>();
             var main = new GameObject("_GameMain");
@@ -113,7 +114,7 @@ namespace ValheimHost
             main.AddComponent<Game>();
             var chat = new GameObject("Chat");
             chat.AddComponent<RectTransform>();
-            if (!s_server)
+            if (!server)
             {
                 var hud = new GameObject("Hud");
                 hud.AddComponent<RectTransform>();

@@ -90,22 +90,8 @@ namespace DordeBex.Tests
             ZNet.m_hostPort = 0;
             Chainloader.Start(typeof(FiresCore.FiresUnifiedCorePlugin).Assembly, typeof(DordeBexPlugin).Assembly);
 
-            // As stubs/ValheimHost creates the scene in server mode.
-            new GameObject("_ZNet").AddComponent<ZNet>();
-            var main = new GameObject("_GameMain");
-            ZNetScene scene = main.AddComponent<ZNetScene>();
-            foreach (string name in new[] { "Player", "Greydwarf", "Troll", "Skeleton", "Wolf", "Eikthyr" })
-            {
-                var prefab = new GameObject(name);
-                prefab.SetActive(false);
-                scene.m_prefabs.Add(prefab);
-            }
-            main.AddComponent<EnvMan>();
-            main.AddComponent<RandEventSystem>();
-            main.AddComponent<global::Game>();
-            var chat = new GameObject("Chat");
-            chat.AddComponent<RectTransform>();
-            chat.AddComponent<Chat>();
+            // The scene as stubs/ValheimHost creates it in server mode.
+            ValheimHost.Program.CreateGameObjects(true);
         }
 
         /// <summary>A user id of the seed by username.</summary>
