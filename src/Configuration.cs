@@ -97,7 +97,7 @@ public class SyncedConfigEntry<T> : OwnConfigEntryBase
 		set => ((ConfigEntry<T>)BaseConfig).Value = value;
 	}
 
-	public T DefaultValue => (T)BaseConfig.BoxedValue;
+	public T DefaultValue => (T)BaseConfig.DefaultValue;
 
 	public SyncedConfigEntry(ConfigEntry<T> config) : base(config) { }
 }

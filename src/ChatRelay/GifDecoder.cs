@@ -53,6 +53,8 @@ namespace DordeBex.ChatRelay
             // descriptor.
             if (data == null || data.Length < 13 || data.Length > MaxBytes) return null;
 
+            // Declared outside the try, so frames decoded before a failure are destroyed.
+            List<Texture2D> frameTextures = null;
             try
             {
                 using (var stream = new MemoryStream(data))
@@ -81,7 +83,7 @@ namespace DordeBex.ChatRelay
                         gct = ReadColorTable(reader, gctCount);
                     }
 
-                    var frameTextures = new List<Texture2D>();
+                    frameTextures = new List<Texture2D>();
                     var frameDelays   = new List<float>();
 
                     // Running composite canvas. Starts as all-transparent
@@ -138,7 +140,7 @@ namespace DordeBex.ChatRelay
                             int frameHeight   = reader.ReadUInt16();
                             // Frame position is not checked; out-of-canvas pixels are clipped in
                             // RenderFrame instead.
-                            if (frameWidth > MaxDimension || frameHeight > MaxDimension) return null;
+                            if (frameWidth > MaxDimension || frameHeight > MaxDimension) { DestroyFrames(frameTextures); return null; }
                             byte imgPacked    = reader.ReadByte();
 
                             bool hasLct        = (imgPacked & 0x80) != 0;
@@ -235,11 +237,19 @@ namespace DordeBex.ChatRelay
             catch (Exception ex)
             {
                 Debug.LogWarning($"[ChatMedia] GIF decode error: {ex.Message}");
+                DestroyFrames(frameTextures);
                 return null;
             }
         }
 
         // ---------- helpers ----------
+
+        // Textures are engine objects that the garbage collector does not free.
+        private static void DestroyFrames(List<Texture2D> frames)
+        {
+            if (frames == null) return;
+            foreach (var tex in frames) UnityEngine.Object.Destroy(tex);
+        }
 
         private static Color32[] ReadColorTable(BinaryReader reader, int count)
         {

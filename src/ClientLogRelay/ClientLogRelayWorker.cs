@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.Threading;
 using FiresCore.Async;
 using UnityEngine;
+using Debug = UnityEngine.Debug;
 
 namespace DordeBex.ClientLogRelay
 {

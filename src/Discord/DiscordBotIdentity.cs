@@ -25,6 +25,9 @@ namespace DordeBex.Discord
         private static bool _resolved;
         private static bool _resolveInFlight;
         private static string _cachedForToken;
+        // Raised by Invalidate, so a fetch started before it cannot write its answer afterwards.
+        private static int _resolveGeneration;
+        private static MonoBehaviour _resolveHost;
 
         /// <summary>
         /// Resolved bot username, or <paramref name="fallback"/> until a successful
@@ -56,8 +59,9 @@ namespace DordeBex.Discord
         public static void Invalidate()
         {
             _resolved = false;
-            // Clearing the in-flight flag here lets a coroutine that is still running finish
-            // afterwards and write its result into the cleared cache.
+            // A coroutine that is still running sees the new generation and leaves the cache and
+            // the in-flight flag to the next fetch.
+            _resolveGeneration++;
             _resolveInFlight = false;
             _cachedUsername = null;
             _cachedAvatarUrl = null;
@@ -80,6 +84,10 @@ namespace DordeBex.Discord
                 Invalidate();
             }
 
+            // A fetch whose host was destroyed or deactivated stopped with it, so a new one may start.
+            if (_resolveInFlight && (_resolveHost == null || !_resolveHost.gameObject.activeInHierarchy))
+                _resolveInFlight = false;
+
             // Only one request is open at a time; callers in between get the fallback.
             if (_resolved || _resolveInFlight) return;
 
@@ -100,10 +108,11 @@ namespace DordeBex.Discord
                 return;
             }
 
-            host.StartCoroutine(FetchIdentityCoroutine(token));
+            _resolveHost = host;
+            host.StartCoroutine(FetchIdentityCoroutine(token, _resolveGeneration));
         }
 
-        private static IEnumerator FetchIdentityCoroutine(string token)
+        private static IEnumerator FetchIdentityCoroutine(string token, int generation)
         {
             var url = $"{DiscordApiBase}/users/@me";
             using (var req = UnityWebRequest.Get(url))
@@ -113,6 +122,9 @@ namespace DordeBex.Discord
                 // set and block new lookups.
                 req.timeout = 10;
                 yield return req.SendWebRequest();
+
+                // Invalidated meanwhile: this answer may belong to the previous token.
+                if (generation != _resolveGeneration) yield break;
 
                 if (req.result == UnityWebRequest.Result.Success)
                 {

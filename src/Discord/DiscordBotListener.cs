@@ -241,8 +241,9 @@ namespace DordeBex.Discord
                     string reactorId = user?.Value<string>("id");
                     if (string.IsNullOrEmpty(reactorId)) continue;
 
-                    // Ignore the bot's own initial seed reaction - only real users count.
+                    // Ignore the bot's own initial seed reaction and other bots - only real users count.
                     if (!string.IsNullOrEmpty(_selfBotUserId) && reactorId == _selfBotUserId) continue;
+                    if (user.Value<bool?>("bot") == true) continue;
 
                     // Per-user idempotency: each message/user pair is dispatched only once.
                     string key = ctx.MessageId + "|" + reactorId;
@@ -825,10 +826,12 @@ namespace DordeBex.Discord
                 // Parse timestamp (format: 2024-01-15T14:30:00.000000+00:00)
                 if (!string.IsNullOrEmpty(msgId) && !string.IsNullOrEmpty(timestampStr))
                 {
-                    // RoundtripKind keeps the offset of Discord's ISO 8601 timestamp, so the
-                    // comparison with the UTC cutoff is made in UTC.
+                    // JArray.Parse has already turned the timestamp into local time text without
+                    // its offset; AssumeLocal with AdjustToUniversal brings it back to UTC (text that
+                    // keeps its offset is converted from it), so the comparison with the UTC cutoff
+                    // is made in UTC.
                     if (DateTime.TryParse(timestampStr, System.Globalization.CultureInfo.InvariantCulture,
-                        System.Globalization.DateTimeStyles.RoundtripKind, out DateTime msgTime))
+                        System.Globalization.DateTimeStyles.AssumeLocal | System.Globalization.DateTimeStyles.AdjustToUniversal, out DateTime msgTime))
                     {
                         if (msgTime < cutoffTime)
                         {

@@ -33,6 +33,8 @@ namespace DordeBex.Discord
         /// along with the coroutines it points to.
         /// </summary>
         static readonly Dictionary<string, Coroutine> _watching = new Dictionary<string, Coroutine>();
+        /// <summary>Done callbacks of posts still in flight, answered by Stop.</summary>
+        static readonly List<Action<bool, string>> _pendingDone = new List<Action<bool, string>>();
 
         public static void Start()
         {
@@ -66,8 +68,11 @@ namespace DordeBex.Discord
             DiscordBridge.Unwatch = null;
             if (_host != null)
             {
-                // Stopping coroutines ends any pending post without calling its done callback.
+                // Stopping coroutines ends any pending post, so its done callback is answered here.
                 _host.StopAllCoroutines();
+                foreach (var pending in _pendingDone.ToArray())
+                    try { pending(false, "the bridge stopped"); } catch (Exception e) { UnityEngine.Debug.LogWarning("[Discord] bridge post callback threw: " + e.Message); }
+                _pendingDone.Clear();
                 UnityEngine.Object.Destroy(_host.gameObject);
                 _host = null;
             }
@@ -82,6 +87,7 @@ namespace DordeBex.Discord
             // The callback always gets exactly one answer, including on a rejected id or a stopped
             // bridge.
             if (channel == null || _host == null) { done?.Invoke(false, "bad channel id or the bridge is stopped"); return; }
+            if (done != null) _pendingDone.Add(done);
             _host.StartCoroutine(Post(channel, text ?? string.Empty, replyTo, fileName, file, contentType, done));
         }
 
@@ -137,6 +143,7 @@ namespace DordeBex.Discord
                 }
             }
             // A throwing callback is logged and swallowed so it can't break the coroutine host.
+            _pendingDone.Remove(done);
             try { done?.Invoke(ok, error); } catch (Exception e) { UnityEngine.Debug.LogWarning("[Discord] bridge post callback threw: " + e.Message); }
         }
 

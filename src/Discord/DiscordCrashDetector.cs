@@ -10,6 +10,7 @@ using DordeBex.Utilities;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using UnityEngine;
+using Debug = UnityEngine.Debug;
 using UnityEngine.Networking;
 
 namespace DordeBex.Discord

@@ -44,6 +44,7 @@ namespace DordeBex.Discord
         // Supervisor coroutine state — see SupervisorCoroutine below.
         // One supervisor per host, started lazily on first call.
         private static bool _supervisorStarted;
+        private static Coroutine _supervisor;
 
         /// <summary>
         /// Short cadence used while no roles are cached, both at startup and after a refresh that
@@ -331,7 +332,7 @@ namespace DordeBex.Discord
                 return;
 
             _supervisorStarted = true;
-            _host.StartCoroutine(SupervisorCoroutine());
+            _supervisor = _host.StartCoroutine(SupervisorCoroutine());
         }
 
         /// <summary>
@@ -735,8 +736,10 @@ namespace DordeBex.Discord
             _userMap = null;
             _membersFetched = false;
             _fetchInProgress = false;
-            // Clearing this lets a running supervisor keep going and the next FetchRoles start a
-            // second one next to it.
+            // The running supervisor, with any fetch inside it, stops here, so the next FetchRoles
+            // starts the only one and no fetch in flight refills the cleared caches.
+            if (_supervisor != null && _host != null) _host.StopCoroutine(_supervisor);
+            _supervisor = null;
             _supervisorStarted = false; // guild id likely changed → let next fetch restart the supervisor
         }
 

@@ -195,6 +195,9 @@ namespace DordeBex.Discord
                 yield break;
             }
 
+            // ClearCache ran while the request was out: the roles are gone and the answer is stale.
+            if (_rolesById == null) yield break;
+
             var roleIds = member["roles"] as JArray;
             // The color is cached only on a 200 with valid JSON. A failed request leaves the user
             // uncached so a later call retries.

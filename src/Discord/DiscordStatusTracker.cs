@@ -323,8 +323,8 @@ namespace DordeBex.Discord
                 foreach (var kvp in _activeSessions)
                     currentSessionMinutes += (DateTime.UtcNow - kvp.Value).TotalMinutes;
 
-                // Session minutes are measured from the last hourly baseline only, so time before
-                // the last hourly reset that has not been closed by a leave is not included here.
+                // Session minutes are measured from the last hourly baseline; the time before it
+                // was added to the daily minutes at that reset.
                 double totalPlayMinutes = _dailyPlayMinutes + currentSessionMinutes;
                 int currentPlayers = GetCurrentPlayerCount();
                 TimeSpan uptime = DateTime.UtcNow - _serverStartTimeUtc;
@@ -461,11 +461,15 @@ namespace DordeBex.Discord
             _playMinutesThisHour = 0;
             _playerNamesThisHour.Clear();
 
-            // Keep active sessions but reset their timing baseline
+            // Keep active sessions but reset their timing baseline; the time before it goes to
+            // the daily play minutes first, so it is not lost from the daily total.
             var ids = _activeSessions.Keys.ToList();
             var now = DateTime.UtcNow;
             foreach (var id in ids)
+            {
+                _dailyPlayMinutes += (now - _activeSessions[id]).TotalMinutes;
                 _activeSessions[id] = now;
+            }
         }
 
         private static void UpdatePeakPlayers()

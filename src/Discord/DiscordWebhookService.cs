@@ -250,6 +250,7 @@ namespace DordeBex.Discord
 
             byte[] bodyRaw = System.Text.Encoding.UTF8.GetBytes(json);
 
+            bool resend = false;
             using (var request = new UnityWebRequest(webhookUrl, "POST"))
             {
                 request.uploadHandler = new UploadHandlerRaw(bodyRaw);
@@ -287,6 +288,7 @@ namespace DordeBex.Discord
                         }
                     }
                     catch { _rateLimitUntil = Time.unscaledTime + 5f; }
+                    resend = true;
                 }
                 else if (request.result == UnityWebRequest.Result.ConnectionError || request.result == UnityWebRequest.Result.ProtocolError)
                 {
@@ -299,8 +301,17 @@ namespace DordeBex.Discord
                 }
             }
 
-            // Runs for success and for every kind of failure alike; the caller cannot tell which
-            // one happened.
+            // A rate-limited payload is sent again once the deadline has passed; the resend
+            // calls back.
+            if (resend)
+            {
+                yield return new WaitForSecondsRealtime(Math.Max(0f, _rateLimitUntil - Time.unscaledTime));
+                yield return PostCoroutine(webhookUrl, payload, onComplete);
+                yield break;
+            }
+
+            // Runs for success and for every other kind of failure alike; the caller cannot tell
+            // which one happened.
             onComplete?.Invoke();
         }
 
@@ -351,6 +362,7 @@ namespace DordeBex.Discord
                 }
             }
 
+            bool resend = false;
             using (var request = UnityWebRequest.Post(webhookUrl, formData))
             {
                 // Longer than the 10 s used for JSON-only posts, since file uploads take more
@@ -382,6 +394,7 @@ namespace DordeBex.Discord
                         }
                     }
                     catch { _rateLimitUntil = Time.unscaledTime + 5f; }
+                    resend = true;
                 }
                 else if (request.result == UnityWebRequest.Result.ConnectionError || request.result == UnityWebRequest.Result.ProtocolError)
                 {
@@ -392,6 +405,13 @@ namespace DordeBex.Discord
                     string errBody = request.downloadHandler?.text ?? request.error ?? "unknown";
                     Debug.LogWarning($"[Discord] Webhook (multipart) failed ({code}): {errBody}");
                 }
+            }
+
+            if (resend)
+            {
+                yield return new WaitForSecondsRealtime(Math.Max(0f, _rateLimitUntil - Time.unscaledTime));
+                yield return PostMultipartCoroutine(webhookUrl, embed, files, username, avatarUrl, onComplete);
+                yield break;
             }
 
             onComplete?.Invoke();

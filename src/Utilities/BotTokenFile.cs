@@ -8,14 +8,14 @@ namespace DordeBex.Utilities
     /// Holds the Discord bot token in a file that lives OUTSIDE BepInEx/config/,
     /// so the token is not part of mod-manager profile exports.
     ///
-    /// File location (lookup order — first match wins):
+    /// File location (lookup order — first filled key wins):
     ///   1. BepInEx.Paths.GameRootPath
     ///   2. BepInEx.Paths.BepInExRootPath
     /// File name: DordeBex_BotToken.cfg
     /// Format inside: "BotToken = &lt;value&gt;"; lines starting with '#' are comments.
     ///
-    /// Only read on dedicated servers (batch mode). When no file carries the
-    /// key, an empty template is written to the first location.
+    /// Only read on dedicated servers (batch mode). When no file carries a
+    /// token and the first location holds no file, an empty template is written there.
     /// </summary>
     public static class BotTokenFile
     {
@@ -118,22 +118,23 @@ namespace DordeBex.Utilities
                         string val = trimmed.Substring(eq + 1).Trim();
                         if (string.Equals(key, TokenKey, System.StringComparison.OrdinalIgnoreCase))
                         {
+                            // An empty key (such as the template's) gives way to the next file.
+                            if (string.IsNullOrEmpty(val)) break;
                             _cachedToken = val;
-                            if (!string.IsNullOrEmpty(val))
-                                UnityEngine.Debug.Log($"[DordeBex] Bot token loaded from {candidate}");
-                            // The first matching key wins, even with an empty value; an empty key
-                            // in the first file hides a filled one in the second.
+                            UnityEngine.Debug.Log($"[DordeBex] Bot token loaded from {candidate}");
+                            // The first filled key wins.
                             return;
                         }
                     }
                 }
 
-                // No candidate file carries the key → create an empty template
+                // No candidate file carries a token → create an empty template
                 // in the primary location so the operator has somewhere to
                 // paste the token later.
                 string primary = CandidatePaths[0];
-                // Also runs when a file exists without the key and overwrites the primary file
-                // with the template.
+                // A primary file that already exists is the operator's (or the template) and is
+                // never overwritten.
+                if (File.Exists(primary)) return;
                 try { File.WriteAllText(primary, EmptyTemplateContents); }
                 catch (System.Exception templateEx)
                 {

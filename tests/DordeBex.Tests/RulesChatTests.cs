@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using DordeBex.ChatRelay;
 using DordeBex.Discord;
 using UnityEngine;
@@ -110,6 +111,15 @@ namespace DordeBex.Tests
 
             Assert.Null(GifDecoder.Decode(System.Text.Encoding.ASCII.GetBytes("GIF89a\x02\0\x02\0\0\0\0;")));  // no frames
             Assert.Null(GifDecoder.Decode(System.Text.Encoding.ASCII.GetBytes("PNG89a\x02\0\x02\0\0\0\0;")));
+
+            // A GIF that fails after its first frame destroys that frame's texture.
+            var oneFrame = gif.Take(25).ToList();
+            Image(oneFrame, 0, 0, 2, 2, 0, 1, 2, 3);
+            var pending = (System.Collections.IList)Rules.Get(typeof(StubRuntime), "s_PendingDestroy");
+            int before = pending.Count;
+            Assert.Null(GifDecoder.Decode(oneFrame.Concat(new byte[] { 0x2C, 0, 0 }).ToArray()));                   // cut inside the next descriptor
+            Assert.Null(GifDecoder.Decode(oneFrame.Concat(new byte[] { 0x2C, 0, 0, 0, 0, 0xD0, 0x07, 1, 0, 0 }).ToArray())); // next frame 2000 wide
+            Assert.Equal(before + 2, pending.Count);
         }
 
         private static string[] Pixels(Texture2D tex)

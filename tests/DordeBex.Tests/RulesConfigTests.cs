@@ -19,10 +19,11 @@ namespace DordeBex.Tests
         [Theory]
         [InlineData(null, null, true, "", true)]                                             // nothing → template at the game root
         [InlineData("# BotToken = commented\n\n  bottoken =  abc  \nBotToken = later", null, true, "abc", false)] // comments skipped, key any case, first line wins
-        [InlineData("Other = x\nBotToken =\n", "BotToken = second", true, "", false)]       // first candidate wins even when empty
+        [InlineData("Other = x\nBotToken =\n", "BotToken = second", true, "second", false)] // an empty key gives way to the next file
+        [InlineData("BotTokn = abc", null, true, "", false)]                                 // a file without the key is kept, not replaced by the template
         [InlineData(null, "BOTTOKEN=xyz", true, "xyz", false)]                               // BepInEx root when the game root has none
         [InlineData("BotToken = abc", null, false, "", false)]                               // clients never read it
-        public void BotTokenFile_FirstCandidateWinsElseTemplate(string gameRoot, string bepinexRoot, bool server, string expected, bool template)
+        public void BotTokenFile_FirstFilledCandidateWinsElseTemplate(string gameRoot, string bepinexRoot, bool server, string expected, bool template)
         {
             string savedRoot = Paths.GameRootPath;
             bool savedBatch = Application.isBatchMode;
@@ -39,6 +40,7 @@ namespace DordeBex.Tests
                 Assert.Equal(expected, BotTokenFile.Token);
                 bool written = File.Exists(primary) && File.ReadAllText(primary).StartsWith(TemplateHead);
                 Assert.Equal(template, written);
+                if (gameRoot != null) Assert.Equal(gameRoot, File.ReadAllText(primary));
                 if (template) Assert.Contains("\nBotToken = \n", File.ReadAllText(primary));
             }
             finally

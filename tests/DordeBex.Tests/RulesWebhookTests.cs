@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using DordeBex.Discord;
 using Newtonsoft.Json;
 using UnityEngine;
@@ -50,12 +51,14 @@ namespace DordeBex.Tests
         }
 
         // A 429 sets the shared deadline to now + retry_after + 0.5 s (5 s without a usable
-        // retry_after), and the next send waits for it.
+        // retry_after); the rate-limited payload goes out again after it, and a send made
+        // meanwhile waits for it too.
         [Theory]
-        [InlineData("{\"retry_after\": 0.3}", 0.8)]
-        [InlineData("{\"message\": \"slow down\"}", 5.0)]
-        [InlineData("not json", 5.0)]
-        public void RateLimit_429SetsDeadlineAndNextSendWaits(string body429, double expectedWait)
+        [InlineData("{\"retry_after\": 0.3}", 0.8, false)]
+        [InlineData("{\"retry_after\": 0.3}", 0.8, true)]   // multipart, with a file
+        [InlineData("{\"message\": \"slow down\"}", 5.0, false)]
+        [InlineData("not json", 5.0, false)]
+        public void RateLimit_429SetsDeadline_PayloadResent_NextSendWaits(string body429, double expectedWait, bool withFile)
         {
             var svc = typeof(DiscordWebhookService);
             object savedUntil = Rules.Get(svc, "_rateLimitUntil");
@@ -64,23 +67,30 @@ namespace DordeBex.Tests
             {
                 Rules.Set(svc, "_rateLimitUntil", 0f);
                 const string url = "https://discord.com/api/webhooks/42/rules-token";
+                int done = 0;
+                void Send(string title)
+                {
+                    var embed = new DiscordEmbed().SetTitle(title);
+                    if (withFile)
+                        DiscordWebhookService.SendEmbedWithFiles(url, embed, new List<DiscordFileAttachment> { new DiscordFileAttachment("a.txt", "x") }, null, null, () => done++);
+                    else
+                        DiscordWebhookService.SendEmbed(url, embed, null, null, () => done++);
+                }
 
-                bool done = false;
                 float before = Time.unscaledTime;
-                DiscordWebhookService.SendEmbed(url, new DiscordEmbed().SetTitle("first"), null, null, () => done = true);
-                LoopbackDiscord.Pump(() => done);
+                Send("first");
+                LoopbackDiscord.Pump(() => (float)Rules.Get(svc, "_rateLimitUntil") > 0f);
                 float after = Time.unscaledTime;
                 float until = (float)Rules.Get(svc, "_rateLimitUntil");
                 Assert.InRange(until, before + expectedWait - 0.01, after + expectedWait + 0.01);
 
-                if (expectedWait < 1)
-                {
-                    done = false;
-                    DiscordWebhookService.SendEmbed(url, new DiscordEmbed().SetTitle("second"), null, null, () => done = true);
-                    LoopbackDiscord.Pump(() => done);
-                    Assert.Equal(2, discord.Count);
-                    Assert.True(discord.Requests[1].Time >= until - 0.05f, $"second post at {discord.Requests[1].Time} before deadline {until}");
-                }
+                Send("second");
+                LoopbackDiscord.Pump(() => done == 2);
+                Assert.Equal(3, discord.Count);
+                var later = discord.Requests.Skip(1).ToList();
+                Assert.Single(later, r => r.Body.Contains("first"));
+                Assert.Single(later, r => r.Body.Contains("second"));
+                Assert.All(later, r => Assert.True(r.Time >= until - 0.05f, $"post at {r.Time} before deadline {until}"));
             }
             finally
             {

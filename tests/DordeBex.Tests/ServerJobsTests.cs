@@ -137,13 +137,32 @@ namespace DordeBex.Tests
         }
 
         [Fact]
-        public void J14_HourlySummary_PostedWhenAnHourPassed()
+        public void J14_HourlySummary_PostedWhenAnHourPassed_DailyKeepsPlayTime()
         {
             Game g = G;
             int before = g.Posts("status", t => t.Contains("📊 Hourly Server Report")).Count;
-            Game.SetField(typeof(DiscordStatusTracker), "_lastReportTimeUtc", DateTime.UtcNow.AddMinutes(-61));
-            StubRuntime.Frame();
-            Game.Pump(() => g.Posts("status", t => t.Contains("📊 Hourly Server Report")).Count == before + 1, 10, "the hourly report");
+            // One player online for 90 minutes across the hourly report.
+            var sessions = Game.Field<System.Collections.Generic.Dictionary<string, DateTime>>(typeof(DiscordStatusTracker), "_activeSessions");
+            var saved = sessions.ToList();
+            sessions.Clear();
+            sessions["Steam_probe"] = DateTime.UtcNow.AddMinutes(-90);
+            Game.SetField(typeof(DiscordStatusTracker), "_dailyPlayMinutes", 0d);
+            try
+            {
+                Game.SetField(typeof(DiscordStatusTracker), "_lastReportTimeUtc", DateTime.UtcNow.AddMinutes(-61));
+                StubRuntime.Frame();
+                Game.Pump(() => g.Posts("status", t => t.Contains("📊 Hourly Server Report")).Count == before + 1, 10, "the hourly report");
+
+                // The daily report still counts the time before the hourly reset.
+                typeof(DiscordStatusTracker).GetMethod("SendDailySummary", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)
+                    .Invoke(null, new object[] { DateTime.UtcNow });
+                g.WaitPost("status", t => t.Contains("📅 Daily Server Report") && t.Contains("Total Play Time: 1h 30m"));
+            }
+            finally
+            {
+                sessions.Clear();
+                foreach (var kv in saved) sessions[kv.Key] = kv.Value;
+            }
         }
 
         [Fact]
@@ -151,16 +170,23 @@ namespace DordeBex.Tests
         {
             Game g = G;
             JObject old = g.Discord.PostAsUser("status", Game.Id("mossbeard"), "yesterday's news", when: DateTime.UtcNow.AddHours(-25));
+            JObject recent = g.Discord.PostAsUser("status", Game.Id("mossbeard"), "this morning's news", when: DateTime.UtcNow.AddHours(-20));
             DiscordIntegrationConfig.EnableStatusHeartbeat.Value = true;
             DiscordIntegrationConfig.StatusHeartbeatIntervalMinutes.Value = 1f;
+            // A server five hours behind UTC still measures the 24 h in UTC.
+            Environment.SetEnvironmentVariable("TZ", "Etc/GMT+5");
+            TimeZoneInfo.ClearCachedData();
             try
             {
                 Game.SetField(typeof(DiscordStatusTracker), "_lastHeartbeatTimeUtc", DateTime.UtcNow.AddMinutes(-2));
                 g.WaitPost("status", t => t.Contains("💓 Server Status") && t.Contains("Test Hall"));
                 Game.Pump(() => g.Discord.GetMessage("status", (string)old["id"]) == null, 10, "the 25 h old message to be deleted");
+                Assert.NotNull(g.Discord.GetMessage("status", (string)recent["id"]));
             }
             finally
             {
+                Environment.SetEnvironmentVariable("TZ", null);
+                TimeZoneInfo.ClearCachedData();
                 DiscordIntegrationConfig.EnableStatusHeartbeat.Value = false;
                 DiscordIntegrationConfig.StatusHeartbeatIntervalMinutes.Value = 15f;
             }
