@@ -166,7 +166,7 @@ namespace DordeBex.ChatRelay
                             }
                             // Rechecked after stripping: a prefix that was only on the sender
                             // name, or inside a stripped URL, leaves the line uncolored.
-                            if (hasDiscordPrefix && line.IndexOf("[Discord]", StringComparison.OrdinalIgnoreCase) >= 0)
+                            if (hasDiscordPrefix && line.IndexOf(DiscordPrefixToken, StringComparison.OrdinalIgnoreCase) >= 0)
                             {
                                 line = RecolorDiscordChatLine(line, authorColorHex);
                             }
@@ -285,7 +285,7 @@ namespace DordeBex.ChatRelay
                 package.Write(text);
                 package.Write((int)type);
 
-                ZRoutedRpc.instance.InvokeRoutedRPC(serverPeer, "RallaLia_ChatRelay", package);
+                ZRoutedRpc.instance.InvokeRoutedRPC(serverPeer, ChatRelayRpc.RpcName, package);
             }
             catch (Exception ex)
             {

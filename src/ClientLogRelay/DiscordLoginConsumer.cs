@@ -28,7 +28,7 @@ namespace DordeBex.ClientLogRelay
             string safeId = (artifacts.PlatformId ?? "unknown").Replace(':', '_').Replace('/', '_').Replace('\\', '_');
             var embed = new MinimalWebhookPoster.Embed()
                 .SetTitle("🔌 Client Login")
-                .SetColor(errors > 0 ? 15548997 : warnings > 0 ? 15105570 : 5763719) // Red / Orange / Green
+                .SetColor(errors > 0 ? DiscordColors.Red : warnings > 0 ? DiscordColors.Orange : DiscordColors.Green)
                 .AddField("Player", artifacts.PlayerName ?? "Unknown", true)
                 .AddField("Platform ID", artifacts.PlatformId ?? "Unknown", true)
                 .AddField("Mods", artifacts.ModList.Count.ToString(), true)

@@ -198,8 +198,8 @@ namespace DordeBex.Discord
                 _seededMessageIds.Add(ctx.MessageId);
             }
 
-            // Each pending message costs one GET per poll interval; only the first 100 reactors
-            // are read, as set by limit=100.
+            // Each pending message costs one GET per poll interval; only the first
+            // MaxReactionUsersPerRequest (100) reactors are read.
             for (int s = 0; s < snapshot.Length; s++)
             {
                 var ctx = snapshot[s];
@@ -207,7 +207,7 @@ namespace DordeBex.Discord
 
                 string ctxChannelId = string.IsNullOrEmpty(ctx.ChannelId) ? channelId : ctx.ChannelId;
                 string url = DiscordApiBase + "/channels/" + ctxChannelId + "/messages/" + ctx.MessageId +
-                             "/reactions/" + emojiEncoded + "?limit=100";
+                             "/reactions/" + emojiEncoded + "?limit=" + DiscordReactionAllowlist.MaxReactionUsersPerRequest;
 
                 using var req = UnityWebRequest.Get(url);
                 req.SetRequestHeader("Authorization", "Bot " + token);
@@ -636,7 +636,7 @@ namespace DordeBex.Discord
                 ZRoutedRpc.instance.InvokeRoutedRPC(ZRoutedRpc.Everybody, "ChatMessage", new object[]
                 {
                     new Vector3(0f, 1000f, 0f),
-                    1, // Type.Normal
+                    (int)Talker.Type.Normal,
                     userInfo,
                     chatMessage,
                     userId.ToString()

@@ -228,7 +228,7 @@ namespace DordeBex.Discord
             {
                 { "title",       "🟢 Server Online" },
                 { "description", $"**{serverName}** is running." },
-                { "color",       5763719 },
+                { "color",       DiscordColors.Green },
                 { "fields", new List<object>
                     {
                         new Dictionary<string, object> { { "name", "Players"          }, { "value", playerCount.ToString() }, { "inline", true } },
@@ -252,7 +252,7 @@ namespace DordeBex.Discord
             {
                 { "title",       "🔴 Server Offline" },
                 { "description", $"**{serverName}** shut down cleanly." },
-                { "color",       15548997 },
+                { "color",       DiscordColors.Red },
                 { "fields", new List<object>
                     {
                         new Dictionary<string, object> { { "name", "Session Duration" }, { "value", uptimeStr }, { "inline", true } },
@@ -365,7 +365,7 @@ namespace DordeBex.Discord
                 sb.AppendLine("if($s -notmatch '\"running\"'){exit}");
                 sb.AppendLine("$t=(Get-Date).ToUniversalTime().ToString('HH:mm:ss')");
                 sb.AppendLine("$emoji=[char]::ConvertFromUtf32(0x1F4A5)");
-                sb.AppendLine($"$b=@{{username='{displayEsc}';embeds=@(@{{title=\"$emoji Server Crash Detected\";description='**{nameEsc}** crashed or was killed.';color=15105570;fields=@(@{{name='Detected At';value=\"$t UTC\";inline=$true}});footer=@{{text='{nameEsc} CrashDetector'}}}})}}|ConvertTo-Json -Depth 5 -Compress");
+                sb.AppendLine($"$b=@{{username='{displayEsc}';embeds=@(@{{title=\"$emoji Server Crash Detected\";description='**{nameEsc}** crashed or was killed.';color={DiscordColors.Orange};fields=@(@{{name='Detected At';value=\"$t UTC\";inline=$true}});footer=@{{text='{nameEsc} CrashDetector'}}}})}}|ConvertTo-Json -Depth 5 -Compress");
                 sb.AppendLine($"try{{(New-Object Net.WebClient).UploadString('{webhookEsc}','POST',$b)|Out-Null}}catch{{}}");
                 // Marks the file so a second watcher reading it afterwards will not post again.
                 sb.AppendLine($"try{{Set-Content '{sentinelEsc}' '{{\"status\":\"crashed\"}}' -EA SilentlyContinue}}catch{{}}");

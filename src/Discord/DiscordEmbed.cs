@@ -10,10 +10,7 @@ namespace DordeBex.Discord
     {
         public string Title;
         public string Description;
-        /// <summary>
-        /// 3447003 equals 0x3498DB, the same value as DiscordColors.Blue.
-        /// </summary>
-        public int Color = 3447003; // Blue default
+        public int Color = DiscordColors.Blue;
         public string AuthorName;
         public string AuthorIconUrl;
         public string FooterText;

@@ -96,7 +96,7 @@ namespace DordeBex.Discord
             var embed = new DiscordEmbed()
                 .SetTitle("🟢 Server Started")
                 .SetDescription($"**{GetServerName()}** is now online.")
-                .SetColor(5763719) // Green
+                .SetColor(DiscordColors.Green)
                 .SetFooter(GetServerName());
 
             DiscordWebhookService.SendEmbed(webhookUrl, embed, GetUsername(), GetAvatarUrl());
@@ -109,11 +109,10 @@ namespace DordeBex.Discord
             if (DiscordIntegrationConfig.NotifyServerStop?.Value != true) return;
 
             string webhookUrl = DiscordIntegrationConfig.ResolveWebhookUrl(WebhookCategory.General);
-            // Color: Red (15548997)
             var embed = new DiscordEmbed()
                 .SetTitle("🔴 Server Stopped")
                 .SetDescription($"**{GetServerName()}** has gone offline.")
-                .SetColor(15548997) // Red
+                .SetColor(DiscordColors.Red)
                 .SetFooter(GetServerName());
 
             DiscordWebhookService.SendEmbed(webhookUrl, embed, GetUsername(), GetAvatarUrl());
@@ -142,7 +141,7 @@ namespace DordeBex.Discord
             string webhookUrl = DiscordIntegrationConfig.ResolveWebhookUrl(WebhookCategory.General);
             var embed = new DiscordEmbed()
                 .SetTitle("👋 Player Joined")
-                .SetColor(5763719) // Green
+                .SetColor(DiscordColors.Green)
                 .AddField("Player", playerName, true)
                 .AddField("Steam ID", steamId ?? "Unknown", true)
                 .SetFooter(GetServerName());
@@ -159,7 +158,7 @@ namespace DordeBex.Discord
             string webhookUrl = DiscordIntegrationConfig.ResolveWebhookUrl(WebhookCategory.General);
             var embed = new DiscordEmbed()
                 .SetTitle("👋 Player Left")
-                .SetColor(15548997) // Red
+                .SetColor(DiscordColors.Red)
                 .AddField("Player", playerName, true)
                 .AddField("Steam ID", steamId ?? "Unknown", true)
                 .SetFooter(GetServerName());
@@ -185,7 +184,7 @@ namespace DordeBex.Discord
             var embed = new DiscordEmbed()
                 .SetTitle("💀 Player Died")
                 .SetDescription(DescribeDeath(playerName, info))
-                .SetColor(15548997) // Red
+                .SetColor(DiscordColors.Red)
                 .SetFooter(GetServerName());
 
             // A zero or negative hit value hides the Last Hit field. "0.#" prints 12.25 as "12.3"
@@ -213,7 +212,7 @@ namespace DordeBex.Discord
             var embed = new MinimalWebhookPoster.Embed()
                 .SetTitle("💀 Player Died")
                 .SetDescription(DescribeDeath(playerName, info))
-                .SetColor(15548997) // Red
+                .SetColor(DiscordColors.Red)
                 .SetImage("attachment://death.jpg")
                 .SetFooter(GetServerName());
 
@@ -253,7 +252,7 @@ namespace DordeBex.Discord
             var embed = new MinimalWebhookPoster.Embed()
                 .SetTitle("🏆 Achievement Unlocked")
                 .SetDescription(desc)
-                .SetColor(16776960) // Yellow
+                .SetColor(DiscordColors.Yellow)
                 .SetFooter(GetServerName());
 
             List<MinimalWebhookPoster.Attachment> files = null;
@@ -293,7 +292,7 @@ namespace DordeBex.Discord
             var embed = new MinimalWebhookPoster.Embed()
                 .SetTitle("📈 Skill Level Up")
                 .SetDescription($"**{playerName}** reached **{skillName}** level **{level}**!")
-                .SetColor(0x57F287) // Green-ish
+                .SetColor(DiscordColors.Green)
                 .SetFooter(GetServerName());
 
             List<MinimalWebhookPoster.Attachment> files = null;
@@ -342,7 +341,7 @@ namespace DordeBex.Discord
             var embed = new MinimalWebhookPoster.Embed()
                 .SetTitle("📸 Screenshot")
                 .SetDescription(desc)
-                .SetColor(0x3498DB) // Soft blue — distinct from death-red / achievement-yellow / anticheat-orange
+                .SetColor(DiscordColors.Blue) // distinct from death-red / achievement-yellow / anticheat-orange
                 .SetImage("attachment://snapshot.jpg")
                 .SetFooter(GetServerName());
 
@@ -551,7 +550,7 @@ namespace DordeBex.Discord
             string webhookUrl = DiscordIntegrationConfig.ResolveWebhookUrl(WebhookCategory.General);
             var embed = new DiscordEmbed()
                 .SetTitle("⚔️ Event Started")
-                .SetColor(10181046) // Purple
+                .SetColor(DiscordColors.Purple)
                 .AddField("Event", eventName, true)
                 .AddField("Message", startMessage, true)
                 .AddField("Location", $"{position.x:F0}, {position.y:F0}, {position.z:F0}", true)
@@ -570,7 +569,7 @@ namespace DordeBex.Discord
             var embed = new DiscordEmbed()
                 .SetTitle("🛑 Event Ended")
                 .SetDescription(endMessage)
-                .SetColor(16776960)
+                .SetColor(DiscordColors.Yellow)
                 .AddField("Event", eventName, true)
                 .SetFooter(GetServerName());
 
@@ -598,7 +597,7 @@ namespace DordeBex.Discord
             string webhookUrl = DiscordIntegrationConfig.ResolveWebhookUrl(WebhookCategory.AntiCheat);
             var embed = new DiscordEmbed()
                 .SetTitle("⚠️ Anti-Cheat Violation")
-                .SetColor(15105570) // Orange
+                .SetColor(DiscordColors.Orange)
                 .AddField("Player", playerName ?? "Unknown", true)
                 .AddField("Steam ID", platformId ?? "Unknown", true)
                 .AddField("Violation #", violationCount.ToString(), true)
@@ -622,7 +621,7 @@ namespace DordeBex.Discord
             string webhookUrl = DiscordIntegrationConfig.ResolveWebhookUrl(WebhookCategory.AntiCheat);
             var embed = new DiscordEmbed()
                 .SetTitle("🧠 Admin Cheat Detected (Not Kicked)")
-                .SetColor(16776960) // Yellow
+                .SetColor(DiscordColors.Yellow)
                 .AddField("Player", playerName ?? "Unknown", true)
                 .AddField("Steam ID", platformId ?? "Unknown", true)
                 .AddField("Detection #", detectionCount.ToString(), true)
@@ -650,7 +649,7 @@ namespace DordeBex.Discord
             bool isLoginSnapshot = changedCommand == "(login)";
             var embed = new DiscordEmbed()
                 .SetTitle(isLoginSnapshot ? "📢 Admin Logged In - Active Commands" : "📢 Admin Command Toggled")
-                .SetColor(isLoginSnapshot ? 3447003 : (enabled ? 15105570 : 3447003))
+                .SetColor(isLoginSnapshot ? DiscordColors.Blue : (enabled ? DiscordColors.Orange : DiscordColors.Blue))
                 .AddField("Player", playerName ?? "Unknown", true)
                 .AddField("Steam ID", platformId ?? "Unknown", true);
 
@@ -759,12 +758,12 @@ namespace DordeBex.Discord
         {
             switch (kind)
             {
-                case LanriLia.Bridge.DiscordListKind.Enforced:    return ("Enforced mod list (exact match)", "✅", 3447003);
-                case LanriLia.Bridge.DiscordListKind.Whitelist:   return ("Whitelist (allowed extras)", "🟢", 5763719);
-                case LanriLia.Bridge.DiscordListKind.ServerOnly:  return ("Server-only mods", "🖥️", 10181046);
-                case LanriLia.Bridge.DiscordListKind.Blacklist:   return ("Blacklist (banned)", "⛔", 10038562);
-                case LanriLia.Bridge.DiscordListKind.AdminOnly:   return ("Admin-only mods", "🔒", 15105570);
-                default:                                           return ("Server list", "📋", 3447003);
+                case LanriLia.Bridge.DiscordListKind.Enforced:    return ("Enforced mod list (exact match)", "✅", DiscordColors.Blue);
+                case LanriLia.Bridge.DiscordListKind.Whitelist:   return ("Whitelist (allowed extras)", "🟢", DiscordColors.Green);
+                case LanriLia.Bridge.DiscordListKind.ServerOnly:  return ("Server-only mods", "🖥️", DiscordColors.Purple);
+                case LanriLia.Bridge.DiscordListKind.Blacklist:   return ("Blacklist (banned)", "⛔", DiscordColors.DarkRed);
+                case LanriLia.Bridge.DiscordListKind.AdminOnly:   return ("Admin-only mods", "🔒", DiscordColors.Orange);
+                default:                                           return ("Server list", "📋", DiscordColors.Blue);
             }
         }
 
@@ -830,7 +829,7 @@ namespace DordeBex.Discord
             string webhookUrl = DiscordIntegrationConfig.ResolveWebhookUrl(WebhookCategory.AntiCheat);
             var embed = new DiscordEmbed()
                 .SetTitle("🚫 Player Kicked — Anti-Cheat")
-                .SetColor(10038562) // Red-ish
+                .SetColor(DiscordColors.DarkRed)
                 .AddField("Player", playerName ?? "Unknown", true)
                 .AddField("Steam ID", platformId ?? "Unknown", true)
                 .AddField("Reason", reason ?? "Unknown", false)
@@ -1081,7 +1080,7 @@ namespace DordeBex.Discord
 
             var embed = new DiscordEmbed()
                 .SetTitle("📄 Client Log — Admin Request")
-                .SetColor(3447003)
+                .SetColor(DiscordColors.Blue)
                 .AddField("Player", playerName ?? "Unknown", true)
                 .AddField("Steam ID", platformId ?? "Unknown", true)
                 .AddField("Log", "Attached", true)

@@ -45,7 +45,7 @@ namespace DordeBex.Discord
         //  The offset is fixed at UTC-5; daylight saving time is not applied.
         // ========================================================================
         private const int EasternStandardUtcOffsetHours = -5;
-        private static readonly TimeSpan EasternOffset = TimeSpan.FromHours(-5);
+        private static readonly TimeSpan EasternOffset = TimeSpan.FromHours(EasternStandardUtcOffsetHours);
         private const double HourlyReportIntervalMinutes = 60.0;
         private const int DailyReportHourEst = 0; // Midnight.
         // Daily counters (separate from hourly - never reset until daily summary)
@@ -161,7 +161,7 @@ namespace DordeBex.Discord
             DateTime estNow = GetEstNow();
             // Only the first tick in EST hour 0 of a new day fires. If no tick lands in that hour,
             // that day's report is skipped.
-            if (estNow.Hour == 0 && estNow.Day != _lastDailyReportEstDay)
+            if (estNow.Hour == DailyReportHourEst && estNow.Day != _lastDailyReportEstDay)
             {
                 SendDailySummary(estNow);
                 _lastDailyReportEstDay = estNow.Day;
@@ -182,7 +182,7 @@ namespace DordeBex.Discord
 
                 var embed = new DiscordEmbed()
                     .SetTitle("💓 Server Status")
-                    .SetColor(playerCount > 0 ? 0x57F287 : 0xFFFF00) // Green or Yellow
+                    .SetColor(playerCount > 0 ? DiscordColors.Green : DiscordColors.Yellow)
                     .AddField("Server", GetServerName(), inline: true)
                     .AddField("Uptime", FormatDuration(uptime), inline: true)
                     .AddField("Players Online", playerCount.ToString(), inline: true);
@@ -253,7 +253,7 @@ namespace DordeBex.Discord
 
                 var embed = new DiscordEmbed()
                     .SetTitle("📊 Hourly Server Report")
-                    .SetColor(0x3498DB) // Blue
+                    .SetColor(DiscordColors.Blue)
                     .AddField("Uptime", FormatDuration(uptime), inline: true)
                     .AddField("Online Now", currentPlayers.ToString(), inline: true)
                     .AddField("Peak This Hour", _peakPlayersThisHour.ToString(), inline: true)
@@ -335,7 +335,7 @@ namespace DordeBex.Discord
 
                 var embed = new DiscordEmbed()
                     .SetTitle("📅 Daily Server Report — " + dateLabel)
-                    .SetColor(0x9B59B6) // Purple
+                    .SetColor(DiscordColors.Purple)
                     .AddField("Server Uptime", FormatDuration(uptime), inline: true)
                     .AddField("Online Now", currentPlayers.ToString(), inline: true)
                     .AddField("Peak Players", _dailyPeakPlayers.ToString(), inline: true)
