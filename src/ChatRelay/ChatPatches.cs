@@ -1,6 +1,6 @@
-using GH = global::HarmonyLib;
 using System;
 using System.Collections.Generic;
+using HarmonyLib;
 using UnityEngine;
 
 namespace DordeBex.ChatRelay
@@ -13,7 +13,7 @@ namespace DordeBex.ChatRelay
     //   • The embed overlay is pruned every frame and torn down with the chat.
     //   • The mention hint is created when the chat wakes up.
     //   • A client's own Say / Whisper lines are forwarded to the server peer.
-    [GH.HarmonyPatch]
+    [HarmonyPatch]
     public static class ChatPatches
     {
         /// <summary>
@@ -97,11 +97,11 @@ namespace DordeBex.ChatRelay
             // A trailing '|' with nothing after it counts as absent.
             if (delimiterIdx < 0 || delimiterIdx >= name.Length - 1) return DiscordBrandColorHex;
 
-            string clanColor = name.Substring(delimiterIdx + 1).Trim();
-            if (clanColor.Length == 0) return DiscordBrandColorHex;
+            string authorColor = name.Substring(delimiterIdx + 1).Trim();
+            if (authorColor.Length == 0) return DiscordBrandColorHex;
             // Bare hex like "FF0000" becomes "#FF0000"; the value is not otherwise validated.
-            if (!clanColor.StartsWith("#")) return "#" + clanColor;
-            return clanColor;
+            if (!authorColor.StartsWith("#")) return "#" + authorColor;
+            return authorColor;
         }
 
         /// <summary>
@@ -112,8 +112,8 @@ namespace DordeBex.ChatRelay
         ///   3. Append an italic gray "Loading…" caption when media was found.
         ///   4. Queue an embed request for every detected media URL.
         /// </summary>
-        [GH.HarmonyPatch(typeof(Chat), "OnNewChatMessage")]
-        [GH.HarmonyPostfix]
+        [HarmonyPatch(typeof(Chat), "OnNewChatMessage")]
+        [HarmonyPostfix]
         private static void Chat_OnNewChatMessage_Postfix(
             GameObject go, long senderID, Vector3 pos,
             Talker.Type type, UserInfo sender, string text)
@@ -214,8 +214,8 @@ namespace DordeBex.ChatRelay
         }
 
         // Runs every frame: drops tracked embeds that are no longer alive.
-        [GH.HarmonyPatch(typeof(Chat), "Update")]
-        [GH.HarmonyPostfix]
+        [HarmonyPatch(typeof(Chat), "Update")]
+        [HarmonyPostfix]
         private static void Chat_Update_Postfix()
         {
             // Not wrapped in try; an exception here would propagate out of the per-frame postfix.
@@ -224,8 +224,8 @@ namespace DordeBex.ChatRelay
 
         // Tears down any leftover embeds and the overlay when the chat is
         // destroyed, so nothing leaks across world loads.
-        [GH.HarmonyPatch(typeof(Chat), "OnDestroy")]
-        [GH.HarmonyPostfix]
+        [HarmonyPatch(typeof(Chat), "OnDestroy")]
+        [HarmonyPostfix]
         private static void Chat_OnDestroy_Postfix()
         {
             try
@@ -239,8 +239,8 @@ namespace DordeBex.ChatRelay
 
         // Creates the mention hint when the chat wakes up. Cosmetic: failures
         // are logged and never propagate.
-        [GH.HarmonyPatch(typeof(Chat), "Awake")]
-        [GH.HarmonyPostfix]
+        [HarmonyPatch(typeof(Chat), "Awake")]
+        [HarmonyPostfix]
         private static void Chat_Awake_Postfix()
         {
             try { ChatMentionHint.EnsureCreated(); }
@@ -253,8 +253,8 @@ namespace DordeBex.ChatRelay
         // Client-side: forwards the local player's Say and Whisper lines to
         // the server peer as (author, text, type) over the
         // "RallaLia_ChatRelay" routed RPC.
-        [GH.HarmonyPatch(typeof(Chat), "SendText")]
-        [GH.HarmonyPostfix]
+        [HarmonyPatch(typeof(Chat), "SendText")]
+        [HarmonyPostfix]
         private static void Chat_SendText_Postfix(Talker.Type type, string text)
         {
             // The server itself sends nothing; also bail when ZNet or the

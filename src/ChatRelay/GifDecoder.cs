@@ -366,15 +366,14 @@ namespace DordeBex.ChatRelay
             // 4096 entries, the 12-bit code limit.
             var prefix = new int[1 << maxCodeSize];
             var suffix = new byte[1 << maxCodeSize];
-            var stackText = new int[1 << maxCodeSize];
+            var codeLength = new int[1 << maxCodeSize];
 
             for (int i = 0; i < clearCode; i++)
             {
                 prefix[i] = -1;
                 suffix[i] = (byte)i;
-                // Here stackText holds each entry's string length, not stack contents; roots have
-                // length 1.
-                stackText[i] = 1;
+                // Roots have a string length of 1.
+                codeLength[i] = 1;
             }
 
             // At least one byte so a 0×0 frame still gets a valid array.
@@ -405,37 +404,37 @@ namespace DordeBex.ChatRelay
                     continue;
                 }
 
-                bool stackEntry = code >= nextCode;
+                bool undefinedCode = code >= nextCode;
                 // A not-yet-defined code right after a clear has no previous string to extend, so
                 // decoding stops.
-                if (stackEntry && currentCode < 0) break;
+                if (undefinedCode && currentCode < 0) break;
 
-                int firstByteOfEntry;
-                if (stackEntry)
+                int copiedCode;
+                if (undefinedCode)
                 {
-                    firstByteOfEntry = currentCode;
+                    copiedCode = currentCode;
                 }
                 else
                 {
-                    firstByteOfEntry = code;
+                    copiedCode = code;
                 }
 
-                int stackSize = (firstByteOfEntry < nextCode && firstByteOfEntry >= 0) ? stackText[firstByteOfEntry] : 1;
+                int stringLength = (copiedCode < nextCode && copiedCode >= 0) ? codeLength[copiedCode] : 1;
                 // The KwKwK case: the new string is the previous string plus its own first byte,
                 // one longer.
-                if (stackEntry) stackSize += 1;
+                if (undefinedCode) stringLength += 1;
 
                 int outStart = pos;
-                int outEnd   = pos + stackSize - 1;
+                int outEnd   = pos + stringLength - 1;
                 // Clamps the write to the output; surplus data past pixelCount is dropped.
                 if (outEnd >= output.Length)
                 {
                     outEnd = output.Length - 1;
-                    stackSize = outEnd - outStart + 1;
+                    stringLength = outEnd - outStart + 1;
                 }
 
-                int writeEnd = stackEntry ? outEnd - 1 : outEnd;
-                int writeIndex = firstByteOfEntry;
+                int writeEnd = undefinedCode ? outEnd - 1 : outEnd;
+                int writeIndex = copiedCode;
                 for (int k = writeEnd; k >= outStart; k--)
                 {
                     // Walks prefix links backward from the end, filling the string right to left.
@@ -443,18 +442,18 @@ namespace DordeBex.ChatRelay
                     output[k] = suffix[writeIndex];
                     writeIndex = prefix[writeIndex];
                 }
-                if (stackEntry && (outStart + stackSize - 1) < output.Length)
+                if (undefinedCode && (outStart + stringLength - 1) < output.Length)
                 {
-                    output[outStart + stackSize - 1] = output[outStart];
+                    output[outStart + stringLength - 1] = output[outStart];
                 }
 
-                pos += stackSize;
+                pos += stringLength;
 
                 if (currentCode >= 0 && nextCode < prefix.Length)
                 {
                     prefix[nextCode]     = currentCode;
                     suffix[nextCode]     = output[outStart];
-                    stackText[nextCode]  = stackText[currentCode] + 1;
+                    codeLength[nextCode]  = codeLength[currentCode] + 1;
                     nextCode++;
                     // Widens once nextCode exceeds the current mask, e.g. from 9 to 10 bits after
                     // code 511; it stays at 12 bits until a clear.

@@ -709,16 +709,16 @@ namespace DordeBex.Discord
                 string rid = tok?.ToString();
                 if (string.IsNullOrEmpty(rid))
                     continue;
-                if (!_roleColorPosById.TryGetValue(rid, out var surface))
+                if (!_roleColorPosById.TryGetValue(rid, out var roleColor))
                     continue;
                 // Roles with colour 0 are skipped even when they sit higher in the hierarchy, so a
                 // lower coloured role decides the member's colour.
-                if (surface.Color == 0)
+                if (roleColor.Color == 0)
                     continue; // no visible colour
-                if (surface.Position > bestPos)
+                if (roleColor.Position > bestPos)
                 {
-                    bestPos = surface.Position;
-                    bestColor = surface.Color;
+                    bestPos = roleColor.Position;
+                    bestColor = roleColor.Color;
                 }
             }
             if (bestPos < 0)

@@ -153,16 +153,16 @@ namespace DordeBex.Discord
             }
 
             var byId = new Dictionary<string, RoleColor>(System.StringComparer.Ordinal);
-            foreach (var token2 in arr)
+            foreach (var role in arr)
             {
-                string id = token2.Value<string>("id");
+                string id = role.Value<string>("id");
                 if (string.IsNullOrEmpty(id)) continue;
                 // Duplicate ids keep the last entry. A missing color reads as 0, which is treated
                 // as no color.
                 byId[id] = new RoleColor
                 {
-                    Color = token2.Value<int?>("color") ?? NoColorSentinel,
-                    Position = token2.Value<int?>("position") ?? NoColorSentinel
+                    Color = role.Value<int?>("color") ?? NoColorSentinel,
+                    Position = role.Value<int?>("position") ?? 0
                 };
             }
             // Published only after the full parse, so readers never see a partly filled map.

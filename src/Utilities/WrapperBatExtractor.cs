@@ -29,8 +29,8 @@ namespace DordeBex.Utilities
         {
             try
             {
-                string specDir = Path.Combine(Paths.ConfigPath, TargetDirName);
-                string targetPath = Path.Combine(specDir, TargetFileName);
+                string targetDir = Path.Combine(Paths.ConfigPath, TargetDirName);
+                string targetPath = Path.Combine(targetDir, TargetFileName);
 
                 // Presence alone decides this; the contents are never compared, so template
                 // changes don't reach existing installs.
@@ -41,8 +41,8 @@ namespace DordeBex.Utilities
                     return;
                 }
 
-                if (!Directory.Exists(specDir))
-                    Directory.CreateDirectory(specDir);
+                if (!Directory.Exists(targetDir))
+                    Directory.CreateDirectory(targetDir);
 
                 var assembly = System.Reflection.Assembly.GetExecutingAssembly();
                 // Matches by suffix, since manifest names carry a namespace prefix; the first
