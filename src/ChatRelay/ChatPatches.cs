@@ -172,7 +172,7 @@ namespace DordeBex.ChatRelay
                             }
                             buffer[lastIdx] = line;
 
-                            ((Terminal)Chat.instance).UpdateChat();
+                            Chat.instance.UpdateChat();
                         }
                     }
                 }
@@ -197,8 +197,8 @@ namespace DordeBex.ChatRelay
                         }
                         string label = anyGif ? "Loading GIF…" : "Loading image…";
                         string loadHint = $"<color={MediaLoadingColorHex}><i>{label}</i></color>";
-                        ((Terminal)Chat.instance).m_chatBuffer?.Add(loadHint);
-                        ((Terminal)Chat.instance).UpdateChat();
+                        Chat.instance.m_chatBuffer?.Add(loadHint);
+                        Chat.instance.UpdateChat();
                     }
                 }
                 catch { /* cosmetic */ }

@@ -99,7 +99,7 @@ namespace DordeBex.Discord
             // Coroutines need a live MonoBehaviour; the plugin instance is preferred, with the
             // game's network object as the second choice.
             var host = (MonoBehaviour)DordeBexPlugin.Instance
-                       ?? (MonoBehaviour)ZNet.instance;
+                       ?? ZNet.instance;
             if (host == null)
             {
                 // Without a host nothing is fetched, and the flag is cleared so a later call can

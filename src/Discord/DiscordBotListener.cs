@@ -41,7 +41,7 @@ namespace DordeBex.Discord
             if (!DiscordIntegrationCore.IsActive()) return;
             if (DiscordIntegrationConfig.EnableBotListener?.Value != true) return;
 
-            var token = DordeBex.Utilities.BotTokenFile.Token;
+            var token = BotTokenFile.Token;
             var channelId = DiscordIntegrationConfig.ChatChannelId?.Value;
             if (string.IsNullOrEmpty(token) || string.IsNullOrEmpty(channelId))
             {
@@ -464,7 +464,7 @@ namespace DordeBex.Discord
                 // value Discord sends is not read.
                 yield return new WaitForSecondsRealtime(5f);
             }
-            else if ((long)request.responseCode > 0)
+            else if (request.responseCode > 0)
             {
                 Debug.LogWarning($"[Discord] Bot poll failed ({request.responseCode}): " + (request.downloadHandler?.text ?? request.error));
             }
@@ -775,7 +775,7 @@ namespace DordeBex.Discord
         {
             if (string.IsNullOrEmpty(channelId)) return;
 
-            var token = DordeBex.Utilities.BotTokenFile.Token;
+            var token = BotTokenFile.Token;
             if (string.IsNullOrEmpty(token)) return;
 
             EnsureHost();

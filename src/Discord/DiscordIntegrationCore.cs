@@ -39,7 +39,7 @@ namespace DordeBex.Discord
                 return configured;
             // A custom display name is used as-is. An empty name or the default "Valheim Server"
             // defers to DiscordBotIdentity, with "Valheim Server" as its fallback input.
-            return DordeBex.Discord.DiscordBotIdentity.ResolveUsername(configured ?? "Valheim Server");
+            return DiscordBotIdentity.ResolveUsername(configured ?? "Valheim Server");
         }
 
         private static string GetAvatarUrl()
@@ -48,7 +48,7 @@ namespace DordeBex.Discord
             // A configured avatar URL takes priority; otherwise the bot identity decides.
             if (!string.IsNullOrEmpty(configured))
                 return configured;
-            return DordeBex.Discord.DiscordBotIdentity.ResolveAvatarUrl(null);
+            return DiscordBotIdentity.ResolveAvatarUrl(null);
         }
 
         private static string GetServerName()
@@ -88,7 +88,7 @@ namespace DordeBex.Discord
 
             // Roles are fetched on every active start, even with the start notice turned off,
             // because chat mention resolution depends on them.
-            DordeBex.Discord.DiscordMentionResolver.FetchRoles();
+            DiscordMentionResolver.FetchRoles();
 
             if (DiscordIntegrationConfig.NotifyServerStart?.Value != true) return;
 
@@ -466,7 +466,7 @@ namespace DordeBex.Discord
             if (hasMentionLikeToken && rolesPendingResolution)
             {
                 // Mentions need the role/member roster: wait briefly for it before relaying.
-                var host = DordeBex.Discord.DiscordMentionResolver.CoroutineHostInstance();
+                var host = DiscordMentionResolver.CoroutineHostInstance();
                 // When there is no coroutine host, the line is sent straight away. Any mentions
                 // then go through with whatever roster is already loaded.
                 if (host != null)
@@ -474,7 +474,7 @@ namespace DordeBex.Discord
                     // After the wait, whether it succeeds or times out
                     // (MentionResolveWaitTimeoutSeconds, 5 s), the same send path runs, so the
                     // line is posted either way.
-                    host.StartCoroutine(DordeBex.Discord.DiscordMentionResolver.WaitForRolesThen(
+                    host.StartCoroutine(DiscordMentionResolver.WaitForRolesThen(
                         MentionResolveWaitTimeoutSeconds,
                         () => SendChatLineToDiscord(playerName, message, lineType)));
                     return;
@@ -696,7 +696,7 @@ namespace DordeBex.Discord
             int removed = info.Removed?.Count ?? 0;
             int changed = info.Changed?.Count ?? 0;
 
-            var summary = new System.Collections.Generic.List<string>();
+            var summary = new List<string>();
             if (added > 0) summary.Add($"➕ {added} added");
             if (removed > 0) summary.Add($"➖ {removed} removed");
             if (changed > 0) summary.Add($"🔄 {changed} version-changed");
@@ -739,7 +739,7 @@ namespace DordeBex.Discord
                         {
                             var ctx = new DordeBex.ClientLogRelay.Interactions.LogRequestContext(
                                 msgId, "server", "Server mod lists",
-                                System.DateTime.UtcNow, "vangarde_serverlists",
+                                DateTime.UtcNow, "vangarde_serverlists",
                                 channelId);
                             DordeBex.ClientLogRelay.Interactions.LogRequestRegistry.Register(ctx);
                             MinimalWebhookPoster.AddReaction(botToken, channelId, msgId, "🧩");

@@ -56,16 +56,14 @@ namespace DordeBex.Discord
             if (ZRoutedRpc.instance == null) return;
             // The package layout is an int count followed by name and color string pairs.
             // OnReceiveRoles reads it back in the same order.
-            var pkg = BuildPackage(roles);
-            ZRoutedRpc.instance.InvokeRoutedRPC(peerId, RpcName, pkg);
+            ZRoutedRpc.instance.InvokeRoutedRPC(peerId, RpcName, BuildPackage(roles));
         }
 
         /// <summary>Server-side: broadcast the current role snapshot to every connected peer.</summary>
         public static void BroadcastToAllPeers(IReadOnlyList<DiscordRoleSummary> roles)
         {
             if (ZRoutedRpc.instance == null) return;
-            var pkg = BuildPackage(roles);
-            ZRoutedRpc.instance.InvokeRoutedRPC(ZRoutedRpc.Everybody, RpcName, pkg);
+            ZRoutedRpc.instance.InvokeRoutedRPC(ZRoutedRpc.Everybody, RpcName, BuildPackage(roles));
         }
 
         public static void BroadcastUsersToAllPeers(IReadOnlyList<DiscordUserSummary> users)
