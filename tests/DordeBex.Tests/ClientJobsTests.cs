@@ -1,4 +1,4 @@
-// One test per job with a client half (DESIGN §2): real ValheimHost client processes join the
+// One test per job with a client half: real ValheimHost client processes join the
 // in-process server; what reaches Discord, the server or the client's chat / UI / config is asserted.
 using System;
 using System.IO;
@@ -13,7 +13,7 @@ namespace DordeBex.Tests
         private static Game G => Game.Server;
 
         [Fact]
-        public void J3_SyncedSetting_ServerValueLive_FileKeepsLocal_RestoredOnLeave_OldVersionRefused()
+        public void SyncedSetting_ServerValueLive_FileKeepsLocal_RestoredOnLeave_OldVersionRefused()
         {
             Game g = G;
             using var client = HostProcess.Client("Astrid", "Steam_76561198000000031", Game.Config("[Discord.Events]", "NotifyNewDay = false"));
@@ -31,7 +31,7 @@ namespace DordeBex.Tests
         }
 
         [Fact]
-        public void J5_JoinAndLeave_PostedOncePerJoin_QuitAndKick()
+        public void JoinAndLeave_PostedOncePerJoin_QuitAndKick()
         {
             Game g = G;
             using (var quitter = HostProcess.Client("Bodil", "Steam_76561198000000051"))
@@ -52,7 +52,7 @@ namespace DordeBex.Tests
         }
 
         [Fact]
-        public void J6_Death_ClientReportsCauseAndScreenshot_ServerPostsOnce()
+        public void Death_ClientReportsCauseAndScreenshot_ServerPostsOnce()
         {
             Game g = G;
             using var client = HostProcess.Client("Dagny", "Steam_76561198000000061");
@@ -70,7 +70,7 @@ namespace DordeBex.Tests
         }
 
         [Fact]
-        public void J7_ClientChat_ShoutAndForwardedSay_ReachChatWebhook_MentionLimited()
+        public void ClientChat_ShoutAndForwardedSay_ReachChatWebhook_MentionLimited()
         {
             Game g = G;
             using var client = HostProcess.Client("Eirik", "Steam_76561198000000071");
@@ -84,7 +84,7 @@ namespace DordeBex.Tests
         }
 
         [Fact]
-        public void J9_DiscordGif_RecolouredStrippedCaptioned_ShownInOverlay()
+        public void DiscordGif_RecolouredStrippedCaptioned_ShownInOverlay()
         {
             Game g = G;
             using var client = HostProcess.Client("Frida", "Steam_76561198000000091");
@@ -102,7 +102,7 @@ namespace DordeBex.Tests
         }
 
         [Fact]
-        public void J10_MentionHint_ShowsMatchingNamesWhileTypingAt()
+        public void MentionHint_ShowsMatchingNamesWhileTypingAt()
         {
             Game g = G;
             using var client = HostProcess.Client("Gudrun", "Steam_76561198000000101");
@@ -127,7 +127,7 @@ namespace DordeBex.Tests
         }
 
         [Fact]
-        public void J21_HelpPages_OnePlayerAndThreeAdminPagesOnClients_NoneOnServer()
+        public void HelpPages_OnePlayerAndThreeAdminPagesOnClients_NoneOnServer()
         {
             _ = G;
             Assert.DoesNotContain(FiresCore.Help.HelpRegistry.Pages, p => p.PluginId == "DordeBex");

@@ -1,4 +1,4 @@
-// One test per job another mod drives (DESIGN §2 J17–J20): calls through FiresCore's Discord sink
+// One test per job another mod drives: calls through FiresCore's Discord sink
 // and bridge as the chainloader left them registered, asserted on the Discord stand-in.
 using System;
 using System.Collections.Generic;
@@ -21,7 +21,7 @@ namespace DordeBex.Tests
         private static byte[] Jpg() => new Texture2D(64, 36).EncodeToJPG(75);
 
         [Fact]
-        public void J17_AntiCheatKickWithReports_AndServerListChangeGetsPuzzleReaction()
+        public void AntiCheatKickWithReports_AndServerListChangeGetsPuzzleReaction()
         {
             Game g = G;
             bool done = false;
@@ -41,7 +41,7 @@ namespace DordeBex.Tests
         }
 
         [Fact]
-        public void J18_ScreenshotsFromOtherMods_PostedWithTheirImage()
+        public void ScreenshotsFromOtherMods_PostedWithTheirImage()
         {
             Game g = G;
             DiscordSink.Current.OnPlayerAchievement("Sif", "Steam_76561198000000181", "Dragon Slayer", "Killed Moder", Jpg());
@@ -56,7 +56,7 @@ namespace DordeBex.Tests
         }
 
         [Fact]
-        public void J19_LoginArtifacts_PostedAndStored_AllowListedReactionPostsFullLogOnce()
+        public void LoginArtifacts_PostedAndStored_AllowListedReactionPostsFullLogOnce()
         {
             Game g = G;
             string id = "Steam_76561198000000191";
@@ -80,7 +80,7 @@ namespace DordeBex.Tests
         }
 
         [Fact]
-        public void J20_BridgeProvider_PostsAsBot_AndRaisesWatchedChannelMessagesOnce()
+        public void BridgeProvider_PostsAsBot_AndRaisesWatchedChannelMessagesOnce()
         {
             Game g = G;
             string channel = g.Discord.ChannelId("servermanager");

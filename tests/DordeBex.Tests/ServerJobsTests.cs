@@ -1,4 +1,4 @@
-// One test per server-side job (DESIGN §2), through the plugin as the chainloader loaded it into
+// One test per server-side job, through the plugin as the chainloader loaded it into
 // the in-process dedicated server; what reaches the Discord stand-in or the game is asserted.
 using System;
 using System.IO;
@@ -16,7 +16,7 @@ namespace DordeBex.Tests
         private static Game G => Game.Server;
 
         [Fact]
-        public void J1_PluginLoad_WritesEveryAndStripsLegacyKey_RegistersAndSummarises()
+        public void PluginLoad_WritesEveryAndStripsLegacyKey_RegistersAndSummarises()
         {
             Game g = G;
             Game.Pump(() => File.ReadAllText(Path.Combine(g.Root, "BepInEx", "LogOutput.log")).Contains("📡 DISCORD LINK"), 10, "the DISCORD LINK summary");
@@ -37,7 +37,7 @@ namespace DordeBex.Tests
         }
 
         [Fact]
-        public void J2_BotTokenFile_ReadFromGameRoot_TemplateWhenMissing()
+        public void BotTokenFile_ReadFromGameRoot_TemplateWhenMissing()
         {
             Game g = G;
             string file = Path.Combine(g.Root, "DordeBex_BotToken.cfg");
@@ -63,7 +63,7 @@ namespace DordeBex.Tests
         }
 
         [Fact]
-        public void J4_ServerStartedAndSaved_Posted_RolesFetched()
+        public void ServerStartedAndSaved_Posted_RolesFetched()
         {
             Game g = G;
             g.WaitPost("status", t => t.Contains("🟢 Server Started") && t.Contains("Test Hall"));
@@ -73,7 +73,7 @@ namespace DordeBex.Tests
         }
 
         [Fact]
-        public void J4_J16_Quit_PostsStopped_EditsStatusOffline_WritesStoppedSentinel()
+        public void Quit_PostsStopped_EditsStatusOffline_WritesStoppedSentinel()
         {
             Game g = G;
             string root = Game.NewRoot("quitserver");
@@ -89,7 +89,7 @@ namespace DordeBex.Tests
         }
 
         [Fact]
-        public void J8_DiscordMessage_RelayedToGameChat_WithEmojiMediaAndRoleColour()
+        public void DiscordMessage_RelayedToGameChat_WithEmojiMediaAndRoleColour()
         {
             Game g = G;
             // The listener's starting point is the channel's newest message. Role colours are not
@@ -110,7 +110,7 @@ namespace DordeBex.Tests
         }
 
         [Fact]
-        public void J11_DiscordEntry_InServerPlayerList()
+        public void DiscordEntry_InServerPlayerList()
         {
             _ = G;
             ZNet.instance.UpdatePlayerList();
@@ -118,7 +118,7 @@ namespace DordeBex.Tests
         }
 
         [Fact]
-        public void J12_Dawn_PostsNewDay()
+        public void Dawn_PostsNewDay()
         {
             Game g = G;
             EnvMan.instance.SkipToJustBeforeDawn(0.5);
@@ -127,7 +127,7 @@ namespace DordeBex.Tests
         }
 
         [Fact]
-        public void J13_RandomEvent_StartAndEnd_Posted()
+        public void RandomEvent_StartAndEnd_Posted()
         {
             Game g = G;
             Assert.True(RandEventSystem.instance.SetRandomEventByName("army_theelder", Vector3.zero));
@@ -137,7 +137,7 @@ namespace DordeBex.Tests
         }
 
         [Fact]
-        public void J14_HourlySummary_PostedWhenAnHourPassed_DailyKeepsPlayTime()
+        public void HourlySummary_PostedWhenAnHourPassed_DailyKeepsPlayTime()
         {
             Game g = G;
             int before = g.Posts("status", t => t.Contains("📊 Hourly Server Report")).Count;
@@ -166,7 +166,7 @@ namespace DordeBex.Tests
         }
 
         [Fact]
-        public void J15_StatusHeartbeat_PostsAndCleansOldStatusMessages()
+        public void StatusHeartbeat_PostsAndCleansOldStatusMessages()
         {
             Game g = G;
             JObject old = g.Discord.PostAsUser("status", Game.Id("mossbeard"), "yesterday's news", when: DateTime.UtcNow.AddHours(-25));
@@ -193,7 +193,7 @@ namespace DordeBex.Tests
         }
 
         [Fact]
-        public void J16_CrashDetector_BotPostsServerOnline_SentinelRunning()
+        public void CrashDetector_BotPostsServerOnline_SentinelRunning()
         {
             Game g = G;
             JObject online = g.WaitPost("status", t => t.Contains("🟢 Server Online") && t.Contains("Test Hall"));
