@@ -111,8 +111,7 @@ namespace DordeBex
             {
                 // Read once; when false, the interval is not shown.
                 bool heartbeat = Discord.DiscordCrashDetector.HeartbeatArmed;
-                var t = FiresCore.Logging.LoadSummary.For(PluginName);
-                t.EmitMiniBox(
+                FiresCore.Logging.LoadSummary.For(PluginName).EmitMiniBox(
                     "📡 DISCORD LINK",
                     new[]
                     {
@@ -129,10 +128,7 @@ namespace DordeBex
 
         private void OnDestroy()
         {
-            if (configSync != null)
-            {
-                configSync = null;
-            }
+            configSync = null;
             // Cleared so code checking Instance sees the plugin as gone.
             Instance = null;
         }
